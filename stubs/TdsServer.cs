@@ -192,6 +192,7 @@ namespace Stubs
             Writer.Write((byte)1);
             BVarChar(Writer, Database);
             Writer.Write((byte)0);
+            Writer.Write(new byte[] { 0xE3, 8, 0, 7, 5, 0x09, 0x04, 0xD0, 0x00, 0x34, 0 });
 
             const string Program = "SQL Server stand-in";
             Writer.Write((byte)0xAD);
@@ -215,23 +216,20 @@ namespace Stubs
             ushort NameLength = BitConverter.ToUInt16(Message, Position);
             Position += ((NameLength == 0xFFFF) ? 4 : 2 + 2 * NameLength) + 2;
 
-            string Statement = null;
+            List<object> Values = new List<object>();
             Dictionary<string, object> Parameters = new Dictionary<string, object>();
             while (Position < Message.Length)
             {
                 string Name = Encoding.Unicode.GetString(Message, Position + 1, 2 * Message[Position]);
                 Position += 2 + 2 * Message[Position];
-                object Value = ReadValue(Message, ref Position);
+                Values.Add(ReadValue(Message, ref Position));
 
-                if (Statement == null)
+                if (Values.Count > 2)
                 {
-                    Statement = (string)Value;
-                }
-                else if (Name != "@params")
-                {
-                    Parameters[Name] = Value;
+                    Parameters[Name] = Values[Values.Count - 1];
                 }
             }
+            string Statement = (string)Values[0];
 
             BinaryWriter Writer = this.Execute(Database, Statement, Parameters, 0xFF);
             Writer.Write((byte)0x79);

@@ -9,7 +9,7 @@ namespace Stubs
     public class TokenServer : HttpStandIn
     {
         #region Variables
-        public string Token { get; } = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
+        public string Token { get; set; } = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
         #endregion Variables
 
         #region Constructor

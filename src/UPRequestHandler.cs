@@ -887,7 +887,7 @@ namespace UPRequestHandlerAPI
                             Request.Response.date = DateTime.Now;
                             if (Request.Response.date.HasValue)
                             {
-                                Request.Response.date = Request.Response.date.Value.AddMilliseconds(-Request.Response.date.Value.Millisecond);
+                                Request.Response.date = Request.Response.date.Value.AddTicks(-(Request.Response.date.Value.Ticks % TimeSpan.TicksPerSecond));
                             }
                         }
 
@@ -1148,7 +1148,7 @@ namespace UPRequestHandlerAPI
                                 StringBuilder Messages = new StringBuilder(50);
                                 DateTime now = DateTime.Now;
                                 // Trimmed to whole seconds like the other stored dates.
-                                now = now.AddMilliseconds(-now.Millisecond);
+                                now = now.AddTicks(-(now.Ticks % TimeSpan.TicksPerSecond));
 
                                 UPRunTask task = null;
 
@@ -1449,7 +1449,7 @@ namespace UPRequestHandlerAPI
                             // runs the task as of now. The time is then truncated to whole
                             // seconds.
                             crtask.runat = ((Task.nextrun.HasValue && (Task.nextrun.Value.Year >= 1900)) ? Task.nextrun.Value : DateTime.Now);
-                            crtask.runat = crtask.runat.AddMilliseconds(-crtask.runat.Millisecond);
+                            crtask.runat = crtask.runat.AddTicks(-(crtask.runat.Ticks % TimeSpan.TicksPerSecond));
                             crtask.updaterun = true;
 
                             this.Start(crtask);

@@ -161,7 +161,7 @@ namespace UPRequestHandlerAPI.Tests
             Service.Pause();
 
             UPRunTask Weekly = m_StandIns.OnLine.Tasks.Single(t => t.task == "WEEKLY");
-            Assert.Equal(new object[] { "FOLLOW", "tester", 2, null }, new object[] { Weekly.company, Weekly.user, Weekly.prevstep, Weekly.nextstep });
+            Assert.Equal(new object[] { "FOLLOW", "tester", 2, null, 0L }, new object[] { Weekly.company, Weekly.user, Weekly.prevstep, Weekly.nextstep, Weekly.runat.Ticks % TimeSpan.TicksPerSecond });
             UPRunTask Other = m_StandIns.OnLine.Tasks.Single(t => t.task == "OTHER");
             Assert.Equal(new int?[] { null, 5 }, new[] { Other.prevstep, Other.nextstep });
             Assert.DoesNotContain(m_StandIns.OnLine.Tasks, t => t.task == "LAST");
@@ -173,7 +173,7 @@ namespace UPRequestHandlerAPI.Tests
         public void Tick_StartsDueTask_DecryptedWithRunAtFromNextRun()
         {
             m_StandIns.Companies("TASKS");
-            m_StandIns.Task("TASKS", "NIGHTLY", new DateTime(2026, 1, 2, 3, 4, 5, 500));
+            m_StandIns.Task("TASKS", "NIGHTLY", new DateTime(2026, 1, 2, 3, 4, 5, 123));
             TestService Service = new TestService("TaskService", m_StandIns.Settings("TaskService"));
 
             Service.Start();
@@ -239,7 +239,7 @@ namespace UPRequestHandlerAPI.Tests
             System.Threading.Thread.Sleep(1000);
             Service.Pause();
 
-            Assert.True(m_StandIns.Entries("NoTokenService").Any(e => e.EntryType == EventLogEntryType.Error && e.Message.StartsWith("K2Token.Refresh")));
+            Assert.Contains(m_StandIns.Entries("NoTokenService"), e => e.EntryType == EventLogEntryType.Error && e.Message.StartsWith("K2Token.Refresh"));
             Assert.DoesNotContain("notification-service check runs next", m_StandIns.Entries("NoTokenService_interop", "Resource Kit services").Single().Message);
             Assert.DoesNotContain(m_StandIns.OnLine.Tasks, t => t.task == "UNREACHED");
         }

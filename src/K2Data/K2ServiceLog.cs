@@ -12,7 +12,6 @@ namespace K2Data
     public class K2ServiceLog
     {
         #region Variables
-        private readonly string m_LogName;
         private readonly string m_Source;
         #endregion Variables
 
@@ -22,12 +21,11 @@ namespace K2Data
         /// </summary>
         public K2ServiceLog(string LogName, string Source)
         {
-            m_LogName = LogName;
             m_Source = Source;
 
             if (!EventLog.SourceExists(m_Source))
             {
-                EventLog.CreateEventSource(m_Source, m_LogName);
+                EventLog.CreateEventSource(m_Source, LogName);
             }
         }
         #endregion Constructor

@@ -164,6 +164,7 @@ namespace UPRequestHandlerAPI.Tests
             this.Token.Dispose();
             this.OnLine.Dispose();
             this.Sql.Dispose();
+            Directory.Delete(this.Folder, true);
         }
     }
     #endregion StandIns

@@ -301,46 +301,40 @@ namespace Stubs
         }
 
         /// <summary>
-        /// Each result set as COLMETADATA, ROWs and a DONE (DoneToken) with its count; a batch
-        /// without results ends with the count of changed rows; an error as ERROR and DONE.
+        /// Each result set as COLMETADATA, ROWs and a DONE (DoneToken) with its count, then a
+        /// closing DONE; an error as ERROR and DONE.
         /// </summary>
         private BinaryWriter Execute(SqliteConnection Database, string Sql, IDictionary<string, object> Parameters, byte DoneToken)
         {
             BinaryWriter Writer = new BinaryWriter(new MemoryStream());
-            long LastDone = -1;
+            bool bResults = false;
+            long Changed = 0;
 
             try
             {
                 using (SqliteCommand Command = SqlEngine.Prepare(Database, Sql, Parameters))
                 using (SqliteDataReader Reader = Command?.ExecuteReader())
                 {
-                    do
+                    for (bool bMore = (Reader != null); bMore; bMore = Reader.NextResult())
                     {
-                        if ((Reader != null) && (Reader.FieldCount > 0))
+                        if (Reader.FieldCount > 0)
                         {
+                            bResults = true;
                             char[] Types = Columns(Writer, Reader);
                             long Rows = 0;
                             for (; Reader.Read(); Rows++)
                             {
                                 Row(Writer, Reader, Types);
                             }
-                            LastDone = Writer.BaseStream.Position;
                             Done(Writer, DoneToken, 0x0011, 0xC1, Rows);
                         }
                     }
-                    while ((Reader != null) && Reader.NextResult());
 
-                    if (LastDone >= 0)
-                    {
-                        Writer.BaseStream.Position = LastDone + 1;
-                        Writer.Write((ushort)((DoneToken == 0xFF) ? 0x0011 : 0x0010));
-                        Writer.BaseStream.Seek(0, SeekOrigin.End);
-                    }
-                    else
-                    {
-                        Done(Writer, DoneToken, (ushort)((DoneToken == 0xFF) ? 0x0011 : 0x0010), 0xC5, Math.Max(0, (Reader != null) ? Reader.RecordsAffected : 0));
-                    }
+                    Changed = (Reader != null) ? Math.Max(0, Reader.RecordsAffected) : 0;
                 }
+
+                // The closing DONE carries the count of changed rows only when no result set came.
+                Done(Writer, DoneToken, (ushort)(((DoneToken == 0xFF) ? 0x0001 : 0) | (bResults ? 0 : 0x0010)), 0xC5, bResults ? 0 : Changed);
             }
             catch (Exception e)
             {

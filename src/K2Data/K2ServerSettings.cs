@@ -1,4 +1,6 @@
+using Microsoft.Extensions.Logging;
 using System;
+using System.Net.Http;
 
 namespace K2Data
 {
@@ -32,6 +34,28 @@ namespace K2Data
         public TimeSpan Timeout(int defaultMinutes)
         {
             return TimeSpan.FromMinutes((this.timeout.HasValue && (this.timeout.Value >= 1)) ? this.timeout.Value : defaultMinutes);
+        }
+
+        /// <summary>
+        /// The body of GET {Url()}Api, or null when the server answers a failure status, which is
+        /// logged as ClassName.Method. A failed call throws its own exception.
+        /// </summary>
+        public string Get(string Api, K2ServiceLog Log, ILogger Logger, string ClassName, string Method)
+        {
+            using (HttpClient httpClient = new HttpClient())
+            {
+                httpClient.Timeout = this.Timeout(5);
+
+                string Url = this.Url().ToString() + Api;
+                HttpResponseMessage Response = httpClient.GetAsync(Url).GetAwaiter().GetResult();
+                if (!Response.IsSuccessStatusCode)
+                {
+                    K2ServiceLog.LogAPINotCompleted(Log, Logger, ClassName, Method, Response, Url);
+                    return null;
+                }
+
+                return Response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+            }
         }
         #endregion Functions
     }

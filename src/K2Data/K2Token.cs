@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using System;
-using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -24,32 +23,25 @@ namespace K2Data
 
             try
             {
-                using (HttpClient httpClient = new HttpClient())
+                string Body = Server.Get("api/Token", Log, Logger, "K2Token", "Refresh");
+                if (Body == null)
                 {
-                    httpClient.Timeout = Server.Timeout(5);
-
-                    string Url = Server.Url().ToString() + "api/Token";
-                    HttpResponseMessage Response = httpClient.GetAsync(Url).Result;
-                    if (!Response.IsSuccessStatusCode)
-                    {
-                        K2ServiceLog.LogAPINotCompleted(Log, Logger, "K2Token", "Refresh", Response, Url);
-                        return false;
-                    }
-
-                    string Result = JsonConvert.DeserializeObject<string>(Response.Content.ReadAsStringAsync().Result);
-                    if (string.IsNullOrWhiteSpace(Result))
-                    {
-                        K2ServiceLog.LogError(Log, Logger, "K2Token", "Refresh", K2Translate.noToken());
-                        return false;
-                    }
-
-                    Token = Result;
-                    return true;
+                    return false;
                 }
+
+                string Result = JsonConvert.DeserializeObject<string>(Body);
+                if (string.IsNullOrWhiteSpace(Result))
+                {
+                    K2ServiceLog.LogError(Log, Logger, "K2Token", "Refresh", K2Translate.noToken());
+                    return false;
+                }
+
+                Token = Result;
+                return true;
             }
             catch (Exception e)
             {
-                K2ServiceLog.LogException(Log, Logger, "K2Token", "Refresh", (e is AggregateException) ? e.GetBaseException() : e);
+                K2ServiceLog.LogException(Log, Logger, "K2Token", "Refresh", e);
                 return false;
             }
         }

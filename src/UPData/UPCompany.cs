@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
 
 namespace UPData
 {
@@ -40,36 +39,29 @@ namespace UPData
         {
             try
             {
-                using (HttpClient httpClient = new HttpClient())
+                string Body = UPOnLine.Get("api/Companies", Log, Logger, "UPCompany", "Load");
+                if (Body == null)
                 {
-                    httpClient.Timeout = UPOnLine.Timeout(5);
-
-                    string Url = UPOnLine.Url().ToString() + "api/Companies";
-                    HttpResponseMessage Response = httpClient.GetAsync(Url).Result;
-                    if (!Response.IsSuccessStatusCode)
-                    {
-                        K2ServiceLog.LogAPINotCompleted(Log, Logger, "UPCompany", "Load", Response, Url);
-                        return Enumerable.Empty<UPCompany>();
-                    }
-
-                    IEnumerable<UPCompany> Companies = JsonConvert.DeserializeObject<List<UPCompany>>(Response.Content.ReadAsStringAsync().Result) ?? new List<UPCompany>();
-
-                    if (bRequests)
-                    {
-                        Companies = Companies.Where(c => (c.ObjectRequest ?? false) || (c.ImportRequest ?? false) || (c.ExportRequest ?? false) || (c.ShellRequest ?? false) || (c.SQLRequest ?? false));
-                    }
-
-                    if (bNotify)
-                    {
-                        Companies = Companies.Where(c => (c.NotifySuccess ?? false) || (c.NotifyFailure ?? false));
-                    }
-
-                    return Companies.ToList();
+                    return Enumerable.Empty<UPCompany>();
                 }
+
+                IEnumerable<UPCompany> Companies = JsonConvert.DeserializeObject<List<UPCompany>>(Body) ?? new List<UPCompany>();
+
+                if (bRequests)
+                {
+                    Companies = Companies.Where(c => (c.ObjectRequest ?? false) || (c.ImportRequest ?? false) || (c.ExportRequest ?? false) || (c.ShellRequest ?? false) || (c.SQLRequest ?? false));
+                }
+
+                if (bNotify)
+                {
+                    Companies = Companies.Where(c => (c.NotifySuccess ?? false) || (c.NotifyFailure ?? false));
+                }
+
+                return Companies.ToList();
             }
             catch (Exception e)
             {
-                K2ServiceLog.LogException(Log, Logger, "UPCompany", "Load", (e is AggregateException) ? e.GetBaseException() : e);
+                K2ServiceLog.LogException(Log, Logger, "UPCompany", "Load", e);
                 return Enumerable.Empty<UPCompany>();
             }
         }

@@ -383,6 +383,8 @@ namespace UPRequestHandlerAPI
                 {
                     oEventLog.WriteEntry(Messages.ToString(), EventLogEntryType.SuccessAudit, 8);
                 }
+
+                oEventLog.Dispose();
             }
             else if (m_LogVerbose)
             {
@@ -628,9 +630,9 @@ namespace UPRequestHandlerAPI
                 minutos = minutos * 60000;
 
                 // UPRequestHandler4 checks UPNotifyHandler4, and any other service name checks
-                // UPNotifyHandlerWeb. This reads m_K2Settings and m_UPSettings.NotifyHandler, so
-                // both must be loaded by this point.
-                m_CheckServicesAction = new K2CheckServiceAction(m_K2Settings.K2_Server, this.ServiceName, ((this.ServiceName == "UPRequestHandler4") ? "UPNotifyHandler4" : "UPNotifyHandlerWeb"), m_UPSettings.NotifyHandler.checks, m_K2Settings.email, minutos, m_ServiceLog, null, this.m_LogVerbose);
+                // UPNotifyHandlerWeb. Settings that are missing, or lack a section, pass null: one
+                // check and no e-mail.
+                m_CheckServicesAction = new K2CheckServiceAction(m_K2Settings?.K2_Server, this.ServiceName, ((this.ServiceName == "UPRequestHandler4") ? "UPNotifyHandler4" : "UPNotifyHandlerWeb"), m_UPSettings?.NotifyHandler?.checks, m_K2Settings?.email, minutos, m_ServiceLog, null, this.m_LogVerbose);
 
                 K2ServiceLog.LogWarning(m_ServiceLog, null, this.GetType().Name, "Initialize", UPTranslate.checkTimerMinutes((int)(minutos / 60000)));
             }
@@ -667,7 +669,17 @@ namespace UPRequestHandlerAPI
                         SqlConnection oSQLConnection = comp.NewSQLConnection(m_ServiceLog, null);
                         if (oSQLConnection != null)
                         {
-                            oSQLConnection.Open();
+                            // A database that can't be opened is logged and skipped, so the
+                            // other companies are still polled.
+                            try
+                            {
+                                oSQLConnection.Open();
+                            }
+                            catch (Exception e)
+                            {
+                                K2ServiceLog.LogException(m_ServiceLog, null, this.GetType().Name, "GetFirst", e);
+                                continue;
+                            }
 
                             if (bRequest)
                             {
@@ -852,12 +864,16 @@ namespace UPRequestHandlerAPI
                         K2ServiceLog.LogAPINotCompleted(m_ServiceLog, null, this.GetType().Name, "Start", task.Result, httpClient.BaseAddress.ToString() + "api/Tasks/post");
                     }
 
+                    task.Result.Dispose();
+
                     UPRunTask.Decrypt(Task, m_Token, m_ServiceLog, null);
                 }
                 catch (Exception e)
                 {
                     K2ServiceLog.LogException(m_ServiceLog, null, this.GetType().Name, "Start", e);
                 }
+
+                httpClient.Dispose();
             }
 
             return success;
@@ -900,7 +916,17 @@ namespace UPRequestHandlerAPI
                         SqlConnection oSQLConnection = Comp.NewSQLConnection(m_ServiceLog, null);
                         if (oSQLConnection != null)
                         {
-                            oSQLConnection.Open();
+                            // A database that can't be opened is logged and the request stays
+                            // pending.
+                            try
+                            {
+                                oSQLConnection.Open();
+                            }
+                            catch (Exception e)
+                            {
+                                K2ServiceLog.LogException(m_ServiceLog, null, this.GetType().Name, "UpdateRequest", e);
+                                return;
+                            }
 
                             bool NeedNotify = false;
 
@@ -1412,10 +1438,12 @@ namespace UPRequestHandlerAPI
                 // OnPause then stops both timers.
                 if (!m_Companies.Any())
                 {
-                    System.ServiceProcess.ServiceController selfServiceController = new System.ServiceProcess.ServiceController(this.ServiceName);
-                    if ((selfServiceController != null) && (selfServiceController.Status == ServiceControllerStatus.Running))
+                    using (System.ServiceProcess.ServiceController selfServiceController = new System.ServiceProcess.ServiceController(this.ServiceName))
                     {
-                        selfServiceController.Pause();
+                        if ((selfServiceController != null) && (selfServiceController.Status == ServiceControllerStatus.Running))
+                        {
+                            selfServiceController.Pause();
+                        }
                     }
 
                     K2ServiceLog.LogWarning(m_ServiceLog, null, this.GetType().Name, "ServiceTimer_Tick", UPTranslate.noCompany());
@@ -1456,10 +1484,12 @@ namespace UPRequestHandlerAPI
                         }
                     }
 
-                    System.ServiceProcess.ServiceController selfServiceController = new System.ServiceProcess.ServiceController(this.ServiceName);
-                    if ((selfServiceController != null) && (selfServiceController.Status == ServiceControllerStatus.Running))
+                    using (System.ServiceProcess.ServiceController selfServiceController = new System.ServiceProcess.ServiceController(this.ServiceName))
                     {
-                        m_ServiceAction.Start(false);
+                        if ((selfServiceController != null) && (selfServiceController.Status == ServiceControllerStatus.Running))
+                        {
+                            m_ServiceAction.Start(false);
+                        }
                     }
                 }
 

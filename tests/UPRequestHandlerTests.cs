@@ -47,23 +47,33 @@ namespace UPRequestHandlerAPI.Tests
         }
 
         [Fact]
-        public void Start_SettingsBelowOne_TakeTheDefaults()
+        public void Start_SettingsBelowOneOrMissing_TakeTheDefaults()
         {
-            TestService Service = new TestService("DefaultsService", m_StandIns.Settings("DefaultsService", 0, 0, 0));
+            string SettingsFolder = m_StandIns.Settings("DefaultsService", 0, 0, 0);
+            string SettingsFile = Path.Combine(SettingsFolder, "appsettings.json");
+            File.WriteAllText(SettingsFile, File.ReadAllText(SettingsFile).Replace(", \"NotifyHandler\": { \"checks\": 1 }", ""));
+            TestService Service = new TestService("DefaultsService", SettingsFolder);
+            TestService Unset = new TestService("UnsetService", Path.Combine(m_StandIns.Folder, "UnsetService"));
 
             Service.Start();
             Service.Pause();
+            Unset.Start();
+            Unset.Pause();
 
-            Assert.True(m_StandIns.Logged("DefaultsService", "runs every 10 seconds, the first time after 60 seconds"));
-            Assert.True(m_StandIns.Logged("DefaultsService", "checked every 5 minutes"));
+            foreach (string Source in new[] { "DefaultsService", "UnsetService" })
+            {
+                Assert.True(m_StandIns.Logged(Source, "runs every 10 seconds, the first time after 60 seconds"));
+                Assert.True(m_StandIns.Logged(Source, "checked every 5 minutes"));
+            }
         }
         #endregion Start
 
         #region Requests
         [Fact]
-        public void Tick_HandlesDueRequest_WritesResponseAndQueuesSuccessNotification()
+        public void Tick_SkipsDatabaseThatCannotOpen_HandlesDueRequestAndQueuesSuccessNotification()
         {
-            m_StandIns.Companies("DUE");
+            m_StandIns.Companies("DOWN", "DUE");
+            File.WriteAllText(m_StandIns.CompaniesFile, File.ReadAllText(m_StandIns.CompaniesFile).Replace(m_StandIns.Sql.Port + ";Database=DOWN", "1;Connect Timeout=2;Database=DOWN"));
             m_StandIns.Request("DUE", "DUE-1", ImportJob);
             m_StandIns.Request("DUE", "LATER-1", ImportJob, DateTime.Now.AddDays(2));
             TestService Service = new TestService("DueService", m_StandIns.Settings("DueService"));
@@ -73,6 +83,7 @@ namespace UPRequestHandlerAPI.Tests
             StandIns.WaitFor(() => m_StandIns.Query("DUE", "SELECT 1 FROM [UP_OnLine_Notify] WHERE [RequestGUID]=@p0", "DUE-1").Any());
             Service.Pause();
 
+            Assert.Contains(m_StandIns.Entries("DueService"), e => e.EntryType == EventLogEntryType.Error && e.Message.StartsWith("TestService.GetFirst"));
             Assert.Equal("DUE", Service.Executed.Single().Item2.company);
             Assert.Equal(2, Service.Executed.Single().Item1.Job.type);
             object[] Row = m_StandIns.Query("DUE", "SELECT [ResponseDone],[ResponseMessage],[ResponseRecordCount] FROM [UP_OnLine_Requests] WHERE [RequestGUID]=@p0", "DUE-1").Single();

@@ -72,25 +72,28 @@ namespace K2Data
 
             try
             {
-                if (new ServiceController(m_CheckServiceName).Status == ServiceControllerStatus.Running)
+                using (ServiceController Controller = new ServiceController(m_CheckServiceName))
                 {
-                    m_NotRunning = 0;
-                }
-                else if (++m_NotRunning == m_Checks)
-                {
-                    string Message = K2Translate.serviceNotRunning(m_CheckServiceName, m_Checks);
-
-                    K2ServiceLog.LogError(m_ServiceLog, m_Logger, this.GetType().Name, "CheckTimer_Tick", Message);
-
-                    if ((m_Email != null) && !string.IsNullOrWhiteSpace(m_Email.host))
+                    if (Controller.Status == ServiceControllerStatus.Running)
                     {
-                        SmtpClient Client = new SmtpClient(m_Email.host, m_Email.port ?? 25);
-                        Client.Send(new MailMessage(m_Email.from, m_Email.to, m_ServiceName + ": " + m_CheckServiceName, Message));
+                        m_NotRunning = 0;
                     }
-                }
-                else if (m_LogVerbose)
-                {
-                    K2ServiceLog.LogWarning(m_ServiceLog, m_Logger, this.GetType().Name, "CheckTimer_Tick", K2Translate.serviceNotRunning(m_CheckServiceName, m_NotRunning));
+                    else if (++m_NotRunning == m_Checks)
+                    {
+                        string Message = K2Translate.serviceNotRunning(m_CheckServiceName, m_Checks);
+
+                        K2ServiceLog.LogError(m_ServiceLog, m_Logger, this.GetType().Name, "CheckTimer_Tick", Message);
+
+                        if ((m_Email != null) && !string.IsNullOrWhiteSpace(m_Email.host))
+                        {
+                            SmtpClient Client = new SmtpClient(m_Email.host, m_Email.port ?? 25);
+                            Client.Send(new MailMessage(m_Email.from, m_Email.to, m_ServiceName + ": " + m_CheckServiceName, Message));
+                        }
+                    }
+                    else if (m_LogVerbose)
+                    {
+                        K2ServiceLog.LogWarning(m_ServiceLog, m_Logger, this.GetType().Name, "CheckTimer_Tick", K2Translate.serviceNotRunning(m_CheckServiceName, m_NotRunning));
+                    }
                 }
             }
             catch (Exception ex)

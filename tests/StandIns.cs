@@ -133,11 +133,22 @@ namespace UPRequestHandlerAPI.Tests
 
         #region Event log
         /// <summary>
-        /// The messages of Source in the event log LogName.
+        /// The messages of Source in the event log LogName. Mono reads an entry that the service
+        /// is still writing as an empty file and throws, so the log is read again.
         /// </summary>
         public List<EventLogEntry> Entries(string Source, string LogName = "SpeedUP On-Line services")
         {
-            return new EventLog(LogName).Entries.Cast<EventLogEntry>().Where(e => e.Source == Source).ToList();
+            for (int Attempt = 1; ; Attempt++)
+            {
+                try
+                {
+                    return new EventLog(LogName).Entries.Cast<EventLogEntry>().Where(e => e.Source == Source).ToList();
+                }
+                catch (Exception) when (Attempt < 5)
+                {
+                    Thread.Sleep(100);
+                }
+            }
         }
 
         public bool Logged(string Source, string Text)

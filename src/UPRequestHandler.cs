@@ -583,58 +583,58 @@ namespace UPRequestHandlerAPI
 
             if (bForce || (m_ServiceAction == null))
             {
-                double inicial = 0;
-                double minutos = 0;
+                double interval = 0;
+                double firstInterval = 0;
 
                 // serviceseconds (default 10) and firstserviceseconds (default 60) are in seconds.
                 // A missing section or any value below 1 falls back to the default. Both are then
                 // converted to milliseconds, so 30 gives 30000.
                 if ((m_UPSettings != null) && (m_UPSettings.RequestHandler != null))
                 {
-                    inicial = (m_UPSettings.RequestHandler.serviceseconds.HasValue ? m_UPSettings.RequestHandler.serviceseconds.Value : 10);
-                    minutos = (m_UPSettings.RequestHandler.firstserviceseconds.HasValue ? m_UPSettings.RequestHandler.firstserviceseconds.Value : 60);
+                    interval = (m_UPSettings.RequestHandler.serviceseconds.HasValue ? m_UPSettings.RequestHandler.serviceseconds.Value : 10);
+                    firstInterval = (m_UPSettings.RequestHandler.firstserviceseconds.HasValue ? m_UPSettings.RequestHandler.firstserviceseconds.Value : 60);
                 }
 
-                if (inicial < 1)
+                if (interval < 1)
                 {
-                    inicial = 10;
+                    interval = 10;
                 }
-                inicial = inicial * 1000;
+                interval = interval * 1000;
 
-                if (minutos < 1)
+                if (firstInterval < 1)
                 {
-                    minutos = 60;
+                    firstInterval = 60;
                 }
-                minutos = minutos * 1000;
+                firstInterval = firstInterval * 1000;
 
-                m_ServiceAction = new K2ServiceAction(this.ServiceTimer_Tick, inicial, minutos);
+                m_ServiceAction = new K2ServiceAction(this.ServiceTimer_Tick, interval, firstInterval);
 
-                K2ServiceLog.LogWarning(m_ServiceLog, null, this.GetType().Name, "Initialize", K2Translate.timerSeconds((int)(inicial / 1000), (int)(minutos / 1000)));
+                K2ServiceLog.LogWarning(m_ServiceLog, null, this.GetType().Name, "Initialize", K2Translate.timerSeconds((int)(interval / 1000), (int)(firstInterval / 1000)));
             }
 
             if (bForce || (m_CheckServicesAction == null))
             {
-                double minutos = 0;
+                double interval = 0;
 
                 // checkminutes defaults to 5, and any value below 1 falls back to 5. It is
                 // converted to milliseconds, so 2 gives 120000.
                 if ((m_UPSettings != null) && (m_UPSettings.RequestHandler != null))
                 {
-                    minutos = (m_UPSettings.RequestHandler.checkminutes.HasValue ? m_UPSettings.RequestHandler.checkminutes.Value : 5);
+                    interval = (m_UPSettings.RequestHandler.checkminutes.HasValue ? m_UPSettings.RequestHandler.checkminutes.Value : 5);
                 }
 
-                if (minutos < 1)
+                if (interval < 1)
                 {
-                    minutos = 5;
+                    interval = 5;
                 }
-                minutos = minutos * 60000;
+                interval = interval * 60000;
 
                 // UPRequestHandler4 checks UPNotifyHandler4, and any other service name checks
                 // UPNotifyHandlerWeb. Settings that are missing, or lack a section, pass null: one
                 // check and no e-mail.
-                m_CheckServicesAction = new K2CheckServiceAction(m_K2Settings?.K2_Server, this.ServiceName, ((this.ServiceName == "UPRequestHandler4") ? "UPNotifyHandler4" : "UPNotifyHandlerWeb"), m_UPSettings?.NotifyHandler?.checks, m_K2Settings?.email, minutos, m_ServiceLog, null, this.m_LogVerbose);
+                m_CheckServicesAction = new K2CheckServiceAction(m_K2Settings?.K2_Server, this.ServiceName, ((this.ServiceName == "UPRequestHandler4") ? "UPNotifyHandler4" : "UPNotifyHandlerWeb"), m_UPSettings?.NotifyHandler?.checks, m_K2Settings?.email, interval, m_ServiceLog, null, this.m_LogVerbose);
 
-                K2ServiceLog.LogWarning(m_ServiceLog, null, this.GetType().Name, "Initialize", UPTranslate.checkTimerMinutes((int)(minutos / 60000)));
+                K2ServiceLog.LogWarning(m_ServiceLog, null, this.GetType().Name, "Initialize", UPTranslate.checkTimerMinutes((int)(interval / 60000)));
             }
         }
         #endregion Initialization

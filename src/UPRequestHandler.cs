@@ -993,9 +993,9 @@ namespace UPRequestHandlerAPI
                             }
 
                             string mytask = string.Empty;
-                            string impltask = string.Empty;
+                            string followtask = string.Empty;
                             int mystep = 0;
-                            int impltstep = 0;
+                            int followstep = 0;
                             // A GUID of the form §code§step marks a request raised by a task step.
                             // The text between the first and last § is the task code, and the
                             // digits after the last § are the step. For example "§DAILY§3" gives
@@ -1028,11 +1028,11 @@ namespace UPRequestHandlerAPI
                                 {
                                     if (Request.Job.OnFail.task != null)
                                     {
-                                        impltask = Request.Job.OnFail.task;
+                                        followtask = Request.Job.OnFail.task;
                                     }
                                     if (Request.Job.OnFail.step.HasValue)
                                     {
-                                        impltstep = Request.Job.OnFail.step.Value;
+                                        followstep = Request.Job.OnFail.step.Value;
                                     }
 
                                     if (!string.IsNullOrWhiteSpace(Request.Job.OnFail.to))
@@ -1063,11 +1063,11 @@ namespace UPRequestHandlerAPI
                                 {
                                     if (Request.Job.OnSuccess.task != null)
                                     {
-                                        impltask = Request.Job.OnSuccess.task;
+                                        followtask = Request.Job.OnSuccess.task;
                                     }
                                     if (Request.Job.OnSuccess.step.HasValue)
                                     {
-                                        impltstep = Request.Job.OnSuccess.step.Value;
+                                        followstep = Request.Job.OnSuccess.step.Value;
                                     }
 
                                     if (!string.IsNullOrWhiteSpace(Request.Job.OnSuccess.to))
@@ -1169,7 +1169,7 @@ namespace UPRequestHandlerAPI
                             }
 
                             // NeedNotify is acted on only inside this follow-up branch.
-                            if (!string.IsNullOrWhiteSpace(impltask))
+                            if (!string.IsNullOrWhiteSpace(followtask))
                             {
                                 StringBuilder Messages = new StringBuilder(50);
                                 DateTime now = DateTime.Now;
@@ -1178,12 +1178,12 @@ namespace UPRequestHandlerAPI
 
                                 UPRunTask task = null;
 
-                                // impltstep decides what follows the request. -2 disables the task
+                                // followstep decides what follows the request. -2 disables the task
                                 // parsed from the GUID, and -1 only logs that it ended. 0 asks for
                                 // the step after mystep when the follow-up is the same task;
                                 // otherwise it starts the other task with no step. Any other value
-                                // starts impltask at that step.
-                                switch (impltstep)
+                                // starts followtask at that step.
+                                switch (followstep)
                                 {
                                     case -2:
                                         // Disabling also sets NextRun to 1799-12-31. The task
@@ -1194,7 +1194,7 @@ namespace UPRequestHandlerAPI
                                         {
                                             if (new SqlCommand(strSQL, oSQLConnection).ExecuteNonQuery() == 1)
                                             {
-                                                Messages.Append(UPTranslate.taskDisabled(impltask, mytask, mystep));
+                                                Messages.Append(UPTranslate.taskDisabled(followtask, mytask, mystep));
                                                 K2ServiceLog.LogWarning(m_ServiceLog, null, this.GetType().Name, "UpdateRequest", Messages.ToString());
                                             }
                                             else
@@ -1216,7 +1216,7 @@ namespace UPRequestHandlerAPI
                                         }
                                         break;
                                     case -1:
-                                        Messages.Append(UPTranslate.taskEnded(impltask, mytask, mystep));
+                                        Messages.Append(UPTranslate.taskEnded(followtask, mytask, mystep));
                                         K2ServiceLog.LogWarning(m_ServiceLog, null, this.GetType().Name, "UpdateRequest", Messages.ToString());
                                         break;
                                     case 0:
@@ -1225,9 +1225,9 @@ namespace UPRequestHandlerAPI
                                         task.user = Request.user;
                                         task.runat = now;
                                         // For the same task this asks for the step after mystep.
-                                        // For a different task it starts impltask with no step
+                                        // For a different task it starts followtask with no step
                                         // set.
-                                        if (mytask == impltask)
+                                        if (mytask == followtask)
                                         {
                                             task.task = mytask;
                                             task.prevstep = mystep;
@@ -1236,7 +1236,7 @@ namespace UPRequestHandlerAPI
                                             // error, and NeedNotify is not set.
                                             if (!this.Start(task))
                                             {
-                                                Messages.Append(UPTranslate.taskEnded(impltask, mytask, mystep));
+                                                Messages.Append(UPTranslate.taskEnded(followtask, mytask, mystep));
                                             }
                                             else
                                             {
@@ -1246,10 +1246,10 @@ namespace UPRequestHandlerAPI
                                         }
                                         else
                                         {
-                                            task.task = impltask;
+                                            task.task = followtask;
                                             if (!this.Start(task))
                                             {
-                                                Messages.Append(UPTranslate.startTaskFailed(impltask));
+                                                Messages.Append(UPTranslate.startTaskFailed(followtask));
                                                 if (!m_LogVerbose)
                                                 {
                                                     Messages.AppendLine();
@@ -1266,16 +1266,16 @@ namespace UPRequestHandlerAPI
                                         task.company = Request.company;
                                         task.user = Request.user;
                                         task.runat = now;
-                                        task.task = impltask;
-                                        task.nextstep = impltstep;
+                                        task.task = followtask;
+                                        task.nextstep = followstep;
                                         if (this.Start(task))
                                         {
-                                            Messages.Append(UPTranslate.taskStepStarted(impltask, impltstep));
+                                            Messages.Append(UPTranslate.taskStepStarted(followtask, followstep));
                                             K2ServiceLog.LogWarning(this.m_ServiceLog, null, GetType().Name, "UpdateRequest", Messages.ToString());
                                         }
                                         else
                                         {
-                                            Messages.Append(UPTranslate.startTaskStepFailed(impltask, impltstep));
+                                            Messages.Append(UPTranslate.startTaskStepFailed(followtask, followstep));
                                             if (!m_LogVerbose)
                                             {
                                                 Messages.AppendLine();

@@ -845,26 +845,26 @@ namespace UPRequestHandlerAPI
                     var content = new ByteArrayContent(Encoding.UTF8.GetBytes(data));
                     content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
 
-                    var task = httpClient.PostAsync("api/Tasks/post", content);
-                    task.ConfigureAwait(false);
-                    task.Wait();
-                    if (task.Result.IsSuccessStatusCode)
+                    var postTask = httpClient.PostAsync("api/Tasks/post", content);
+                    postTask.ConfigureAwait(false);
+                    postTask.Wait();
+                    if (postTask.Result.IsSuccessStatusCode)
                     {
-                        var t = task.Result.Content.ReadAsStringAsync();
-                        t.ConfigureAwait(false);
-                        t.Wait();
+                        var readTask = postTask.Result.Content.ReadAsStringAsync();
+                        readTask.ConfigureAwait(false);
+                        readTask.Wait();
 
-                        if (!string.IsNullOrWhiteSpace(t.Result))
+                        if (!string.IsNullOrWhiteSpace(readTask.Result))
                         {
-                            bool.TryParse(t.Result, out success);
+                            bool.TryParse(readTask.Result, out success);
                         }
                     }
                     else
                     {
-                        K2ServiceLog.LogAPINotCompleted(m_ServiceLog, null, this.GetType().Name, "Start", task.Result, httpClient.BaseAddress.ToString() + "api/Tasks/post");
+                        K2ServiceLog.LogAPINotCompleted(m_ServiceLog, null, this.GetType().Name, "Start", postTask.Result, httpClient.BaseAddress.ToString() + "api/Tasks/post");
                     }
 
-                    task.Result.Dispose();
+                    postTask.Result.Dispose();
 
                     UPRunTask.Decrypt(Task, m_Token, m_ServiceLog, null);
                 }
